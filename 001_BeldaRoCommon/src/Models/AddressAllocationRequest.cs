@@ -1,0 +1,8 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace BeldaRo.Common.Models
+{
+    public class AddressAllocationRequest : ICommunicationMessage
+    {
+    }
+}
