@@ -10,7 +10,7 @@ namespace LanriNia
     {
         public const int MinSupportableApiVersion = 1;
         public const string SentryLogDsn = "YOUR_SENTRY_DSN";
-        public const string ApiUrl = "https://api.vpnservice.example/";
+        public static readonly string ApiUrl = Environment.GetEnvironmentVariable("LANRINIA_API_URL") ?? "https://api.vpnservice.example/";
         public const bool IsDebug = false;
 
         public const string ApplicationId = "F5E80FD5-E30D-4D61-A02C-FF18EB761C1F";

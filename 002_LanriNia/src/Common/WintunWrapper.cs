@@ -37,7 +37,7 @@ internal static class WintunWrapper
     public static extern nint WintunAllocateSendPacket(nint session, uint packetSize);
 
     [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
-    public static extern void WintunSendPacket(nint session, nint packet, uint packetSize);
+    public static extern void WintunSendPacket(nint session, nint packet);
 
     /// <summary>
     /// Each packet returned must be given back with WintunReleaseReceivePacket. A zero result means

@@ -63,7 +63,7 @@ namespace LanriNia.Services
         {
             if (_client == null)
             {
-                _client = new Client("https://api.vpn-service.example/", new HttpClient());
+                _client = new Client(Defaults.ApiUrl, new HttpClient());
             }
 
             if (checkLogin)
@@ -237,7 +237,7 @@ namespace LanriNia.Services
             {
                 // Any failure, including an error status that makes GetResponseAsync throw,
                 // reports no connectivity.
-                var url = $"{"https://api.vpn-service.example/".TrimEnd('/')}/generate_204";
+                var url = $"{Defaults.ApiUrl.TrimEnd('/')}/generate_204";
 
                 var request = (HttpWebRequest)WebRequest.Create(url);
                 // Closes the connection after the probe instead of keeping it pooled.

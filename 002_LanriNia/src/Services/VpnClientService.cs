@@ -457,7 +457,7 @@ namespace LanriNia.Services
         public async Task<IPAddress[]> GetExcludedIAddresses()
         {
             IPAddress[] p2bEndpoints = _p2pService.GetExcludedIAddresses();
-            IPAddress bastionEndpoint = await DnsHelper.ResolveIpv4(new Uri("https://api.vpnservice.example/").DnsSafeHost);
+            IPAddress bastionEndpoint = await DnsHelper.ResolveIpv4(new Uri(Defaults.ApiUrl).DnsSafeHost);
 
             return p2bEndpoints.Concat([bastionEndpoint]).ToArray();
         }

@@ -48,7 +48,7 @@ internal partial class CountryViewModel : ObservableObject, ILocationViewModel
             {
                 try
                 {
-                    var link = "https://api.service.example/".TrimEnd('/') + "/images/Countries/" + Iso3Code.ToLower() + ".png";
+                    var link = Defaults.ApiUrl.TrimEnd('/') + "/images/Countries/" + Iso3Code.ToLower() + ".png";
                     var uriSource = new Uri(link, UriKind.Absolute);
                     _icon = new BitmapImage(uriSource);
                 }

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Input;
 using LanriNia.Common;
 using LanriNia.Models;
-using LanriNia.Pages;
 using LanriNia.Services;
 using BeldaRo.Common;
 using System.ComponentModel.DataAnnotations;

@@ -7,7 +7,7 @@ namespace LanriNia.ViewModels;
 interface IPaymentMethod
 {
     string Name { get; }
-    [ObservableProperty] ImageSource? Icon { get; }
+    ImageSource? Icon { get; }
 
     /// <summary>
     /// Buys the given plan and period through the remote client.
