@@ -88,4 +88,21 @@ public class RemoteClientServiceTests
         Assert.Equal("sub-expired", closest.ErrorCode);
         Assert.Equal("sub-expired", country.ErrorCode);
     }
+
+    [Fact]
+    public async Task BothPaymentLinksAreMadeForAPaidPlanPeriod()
+    {
+        await Backend.Start();
+        var remote = TestApp.Create().GetRequiredService<RemoteClientService>();
+        var plans = (await remote.GetPlans()).Result;
+        var period = (await remote.GetPlanPeriods()).Result.First(p => p.Price > 0 && p.Id != p.PlanId && plans.Any(plan => plan.Id == p.PlanId));
+
+        var payPal = await remote.GeneratePayPalSubscriptionLink(period.PlanId, period.Id);
+        var nowPayments = await remote.GenerateNowPaymentsInvoiceLink(period.PlanId, period.Id);
+
+        Assert.True(payPal.Success);
+        Assert.False(string.IsNullOrEmpty(payPal.Link));
+        Assert.True(nowPayments.Success);
+        Assert.False(string.IsNullOrEmpty(nowPayments.Link));
+    }
 }
