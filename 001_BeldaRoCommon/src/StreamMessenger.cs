@@ -20,22 +20,22 @@ namespace BeldaRo.Common
             };
 
             var json = JsonConvert.SerializeObject(mc);
-            await stream.WriteAsync(Encoding.UTF8.GetBytes(json));
+            var bytes = Encoding.UTF8.GetBytes(json);
+            // Each message goes after its 4-byte length (BitConverter), so the reader knows where it
+            // ends.
+            await stream.WriteAsync(BitConverter.GetBytes(bytes.Length));
+            await stream.WriteAsync(bytes);
         }
 
         public static async Task<ICommunicationMessage> ReadMessage(this QuicStream stream, CancellationToken cancellationToken)
         {
-            var buffer = new byte[1024];
-            var messageString = new StringBuilder();
-            while (true)
-            {
-                if (cancellationToken.IsCancellationRequested) break;
-
-                var byteRead = await stream.ReadAsync(buffer, cancellationToken);
-                var value = Encoding.UTF8.GetString(buffer, 0, byteRead);
-                messageString.Append(value);
-                if (byteRead < buffer.Length) break;
-            }
+            // Reads one whole message, however the network splits or joins it; null when the stream
+            // ends first.
+            var length = new byte[4];
+            if (await stream.ReadAtLeastAsync(length, length.Length, false, cancellationToken) < length.Length) return null;
+            var buffer = new byte[BitConverter.ToInt32(length)];
+            if (await stream.ReadAtLeastAsync(buffer, buffer.Length, false, cancellationToken) < buffer.Length) return null;
+            var messageString = Encoding.UTF8.GetString(buffer);
 
             var mc = JsonConvert.DeserializeObject<MessageContainer>(messageString.ToString());
             if (mc == null || mc.Type == null || !typeof(ICommunicationMessage).IsAssignableFrom(mc.Type)) return null;

@@ -46,16 +46,17 @@ internal static class NetworkConfigurator
     /// </summary>
     public static IPAddress[] GetDnsServers(string interfaceName)
     {
-        var searcher = new ManagementObjectSearcher(@"root\StandardCimv2", "SELECT * FROM MSFT_DNSClientServerAddress");
+        using var searcher = new ManagementObjectSearcher(@"root\StandardCimv2", "SELECT * FROM MSFT_DNSClientServerAddress");
+        using var results = searcher.Get();
         var dnsList = new List<IPAddress>();
 
-        foreach (var moDNS in searcher.Get())
+        foreach (var moDNS in results)
         {
             var name = moDNS["ElementName"] as string;
 
             if (interfaceName.Equals(name, StringComparison.CurrentCultureIgnoreCase))
             {
-                var servers = (string[])moDNS["ServerAddresses"];
+                var servers = (string[])moDNS["ServerAddresses"] ?? [];
                 foreach (var dns in servers)
                 {
                     if (IPAddress.TryParse(dns.Trim(), out var ipAddress))
@@ -78,9 +79,10 @@ internal static class NetworkConfigurator
     /// </summary>
     public static void SetDnsClientServerAddress(uint interfaceIndex, string[] dnsServers)
     {
-        var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled=TRUE");
+        using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled=TRUE");
+        using var results = searcher.Get();
 
-        foreach (ManagementObject networkConfiguration in searcher.Get())
+        foreach (ManagementObject networkConfiguration in results)
         {
             var index = Convert.ToUInt32(networkConfiguration["InterfaceIndex"]);
             if (interfaceIndex == index)
@@ -195,9 +197,10 @@ internal static class NetworkConfigurator
     /// </summary>
     public static void SetIpv6InterfaceState(string interfaceName, bool enabled)
     {
-        var query = new ManagementObjectSearcher(@"root\StandardCimv2", "SELECT * FROM MSFT_NetAdapterBindingSettingData WHERE ComponentID='ms_tcpip6'");
+        using var query = new ManagementObjectSearcher(@"root\StandardCimv2", "SELECT * FROM MSFT_NetAdapterBindingSettingData WHERE ComponentID='ms_tcpip6'");
+        using var results = query.Get();
         var methodName = enabled ? "Enable" : "Disable";
-        foreach (ManagementObject managementObject in query.Get())
+        foreach (ManagementObject managementObject in results)
         {
             try
             {
@@ -221,8 +224,9 @@ internal static class NetworkConfigurator
     /// </summary>
     public static bool GetIpv6InterfaceState(string interfaceName)
     {
-        var query = new ManagementObjectSearcher(@"root\StandardCimv2", "SELECT * FROM MSFT_NetAdapterBindingSettingData WHERE ComponentID='ms_tcpip6'");
-        foreach (ManagementObject managementObject in query.Get())
+        using var query = new ManagementObjectSearcher(@"root\StandardCimv2", "SELECT * FROM MSFT_NetAdapterBindingSettingData WHERE ComponentID='ms_tcpip6'");
+        using var results = query.Get();
+        foreach (ManagementObject managementObject in results)
         {
             try
             {
@@ -273,8 +277,9 @@ internal static class NetworkConfigurator
         try
         {
             // https://docs.microsoft.com/en-us/windows/desktop/CIMWin32Prov/win32-networkadapterconfiguration
-            var query = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = True");
-            foreach (var queryObj in query.Get())
+            using var query = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = True");
+            using var results = query.Get();
+            foreach (var queryObj in results)
             {
                 var queryMObject = (ManagementObject)queryObj;
                 var addresses = (string[])queryMObject["DefaultIPGateway"];
@@ -299,6 +304,6 @@ internal static class NetworkConfigurator
             throw new Exception("Unable to find best interface index");
         }
 
-        return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(ni => ni.GetIPProperties().GetIPv4Properties().Index == nIdx)!;
+        return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(ni => ni.Supports(NetworkInterfaceComponent.IPv4) && ni.GetIPProperties().GetIPv4Properties().Index == nIdx)!;
     }
 }

@@ -86,7 +86,7 @@ namespace LanriNia.Services
                 }
                 if (r?.Success != true)
                 {
-                    throw new UserException("Unable to find the nearest server. " + r.Error + ". Please try again.");
+                    throw new UserException("Unable to find the nearest server. " + r?.Error + ". Please try again.");
                 }
 
                 return new ServerInfo()
@@ -109,7 +109,7 @@ namespace LanriNia.Services
 
                 if (r?.Success != true)
                 {
-                    throw new UserException("Unable to find a server for this country. " + r.Error + ". Please try again.");
+                    throw new UserException("Unable to find a server for this country. " + r?.Error + ". Please try again.");
                 }
                 
                 return new ServerInfo()
@@ -148,6 +148,9 @@ namespace LanriNia.Services
             {
                 // Reset on each pass, so finally only ends a session created in this pass.
                 var session = IntPtr.Zero;
+                // Cancelled in finally, so the sender stops calling Wintun before its session ends.
+                using var sessionCancellation = new CancellationTokenSource();
+                Task dataSender = Task.CompletedTask;
 
                 try
                 {
@@ -175,8 +178,8 @@ namespace LanriNia.Services
                         throw new UserException("Unable to create session");
                     }
 
-                    var dataSender = DataSender(session, _cancellationTokenSource.Token);
-                    var dataReceiver = DataReceiver(session,  _cancellationTokenSource.Token);
+                    dataSender = DataSender(session, sessionCancellation.Token);
+                    var dataReceiver = DataReceiver(session,  sessionCancellation.Token);
                 
                     OnStatusChanged.Invoke(VpnClientServiceStatus.Connected, string.Empty);
 
@@ -210,6 +213,8 @@ namespace LanriNia.Services
                 {
                     // finally also runs on the return paths above, so the session is ended and
                     // IPv6 restored on every exit.
+                    sessionCancellation.Cancel();
+                    await dataSender;
                     ReleaseAdapterSession(session);
                     await UninstallVpnClient();
                 }
@@ -219,7 +224,7 @@ namespace LanriNia.Services
         /// <summary>
         /// Waits up to one minute for an AddressAllocatedMessage and returns null on timeout. The
         /// handler is attached before the request is sent, so a fast reply is not missed. It
-        /// detaches itself on the first match.
+        /// detaches itself on the first match, and is detached in any case when this returns.
         /// </summary>
         private async Task<AddressAllocatedMessage?> RequestAddressAllocation()
         {
@@ -238,11 +243,18 @@ namespace LanriNia.Services
 
             _p2pService.OnMessage += messageHandler;
 
-            await SendMessage(new AddressAllocationRequest());
-
-            if (await Task.WhenAny(tsc.Task, Task.Delay(timeout)) == tsc.Task && tsc.Task.IsCompleted)
+            try
             {
-                return tsc.Task.Result;
+                await SendMessage(new AddressAllocationRequest());
+
+                if (await Task.WhenAny(tsc.Task, Task.Delay(timeout)) == tsc.Task && tsc.Task.IsCompleted)
+                {
+                    return tsc.Task.Result;
+                }
+            }
+            finally
+            {
+                _p2pService.OnMessage -= messageHandler;
             }
 
             return null;
@@ -496,42 +508,51 @@ namespace LanriNia.Services
             uint defaultInterfaceMetric = 5000;
             uint vpnInterfaceMetric = 5;
 
-            var ipsToExclude = await GetExcludedIAddresses();
-
-            foreach (var ip in ipsToExclude)
+            try
             {
-                NetworkConfigurator.AddRoute(ip, IPAddress.Broadcast, defaultGateway, defaultInterfaceIndex, defaultInterfaceMetric);
+                var ipsToExclude = await GetExcludedIAddresses();
+
+                foreach (var ip in ipsToExclude)
+                {
+                    NetworkConfigurator.AddRoute(ip, IPAddress.Broadcast, defaultGateway, defaultInterfaceIndex, defaultInterfaceMetric);
+                }
+
+                uint vpnInterfaceIndex = NetworkConfigurator.GetInterfaceIndexByName(vpnClientAdapterName);
+
+                // IPv6 is turned off on the physical interface so IPv6 traffic cannot go around the
+                // IPv4 tunnel. UninstallVpnClient turns it back on only if it was on at scan time.
+                NetworkConfigurator.SetIpv6InterfaceState(defaultInterfaceName, false);
+
+                NetworkConfigurator.AddRoute(IPAddress.Any, IPAddress.Any, NetworkConfigurator.WinTunServerIpv4, vpnInterfaceIndex, vpnInterfaceMetric);
+
+                NetworkConfigurator.SetDnsClientServerAddress(
+                    vpnInterfaceIndex, 
+                    new[] { "1.1.1.1", "8.8.8.8" });
+
+                NetworkConfigurator.AddRoute(
+                    IPAddress.Parse("1.1.1.1"), 
+                    IPAddress.Broadcast,
+                    NetworkConfigurator.WinTunServerIpv4, 
+                    defaultInterfaceIndex, 
+                    defaultInterfaceMetric);
+
+                NetworkConfigurator.AddRoute(
+                    IPAddress.Parse("8.8.8.8"), 
+                    IPAddress.Broadcast,
+                    NetworkConfigurator.WinTunServerIpv4,
+                    defaultInterfaceIndex, 
+                    defaultInterfaceMetric);
+
+                // 1380 bytes is below the common 1500-byte Ethernet MTU, leaving room for the outer
+                // encapsulation.
+                NetworkConfigurator.SetIpv4InterfaceMtu(vpnInterfaceIndex, 1380, false);
             }
-
-            uint vpnInterfaceIndex = NetworkConfigurator.GetInterfaceIndexByName(vpnClientAdapterName);
-            
-            // IPv6 is turned off on the physical interface so IPv6 traffic cannot go around the
-            // IPv4 tunnel. UninstallVpnClient turns it back on only if it was on at scan time.
-            NetworkConfigurator.SetIpv6InterfaceState(defaultInterfaceName, false);
-
-            NetworkConfigurator.AddRoute(IPAddress.Any, IPAddress.Any, NetworkConfigurator.WinTunServerIpv4, vpnInterfaceIndex, vpnInterfaceMetric);
-      
-            NetworkConfigurator.SetDnsClientServerAddress(
-                vpnInterfaceIndex, 
-                new[] { "1.1.1.1", "8.8.8.8" });
-
-            NetworkConfigurator.AddRoute(
-                IPAddress.Parse("1.1.1.1"), 
-                IPAddress.Broadcast,
-                NetworkConfigurator.WinTunServerIpv4, 
-                defaultInterfaceIndex, 
-                defaultInterfaceMetric);
-
-            NetworkConfigurator.AddRoute(
-                IPAddress.Parse("8.8.8.8"), 
-                IPAddress.Broadcast,
-                NetworkConfigurator.WinTunServerIpv4,
-                defaultInterfaceIndex, 
-                defaultInterfaceMetric);
-
-            // 1380 bytes is below the common 1500-byte Ethernet MTU, leaving room for the outer
-            // encapsulation.
-            NetworkConfigurator.SetIpv4InterfaceMtu(vpnInterfaceIndex, 1380, false);
+            catch
+            {
+                // The caller only gets the session from the return value, so it is ended here.
+                ReleaseAdapterSession(session);
+                throw;
+            }
 
             topwatch.Stop();
             
@@ -541,8 +562,8 @@ namespace LanriNia.Services
         }
 
         /// <summary>
-        /// Errors are swallowed so this call inside finally cannot replace the exception being
-        /// handled.
+        /// Ends the session, then closes the adapter handle that this pass opened. Errors are
+        /// swallowed so this call inside finally cannot replace the exception being handled.
         /// </summary>
         void ReleaseAdapterSession(nint session)
         {
@@ -550,6 +571,9 @@ namespace LanriNia.Services
             {
                 if(session != nint.Zero)
                     WintunEndSession(session);
+                if(_adapter != nint.Zero)
+                    WintunCloseAdapter(_adapter);
+                _adapter = nint.Zero;
             }
             catch { }
         }

@@ -78,9 +78,9 @@ namespace LanriNia.Views.Controls
         }
         private void UpdateLatitude(double latitude)
         {
-            // Latitude 90 maps to the top and -90 to the bottom. With height 400 and latitude 45
-            // the first term is 100.
-            var margin = (90 - latitude) / 180 * ActualHeight + (Pointer.ActualHeight / 2);
+            // Latitude 90 maps to the top and -90 to the bottom, then half the pointer height is
+            // subtracted to centre it. With height 400 and latitude 45 the first term is 100.
+            var margin = (90 - latitude) / 180 * ActualHeight - (Pointer.ActualHeight / 2);
 
             if (double.IsRealNumber(margin))
                 Pointer.Margin = new Thickness(Pointer.Margin.Left, margin, 0, 0);

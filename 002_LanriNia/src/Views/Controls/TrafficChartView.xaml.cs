@@ -79,12 +79,19 @@ namespace LanriNia.Views.Controls
             _viewModel = newViewModel;
 
             _dispatcherTimer.Interval = TimeSpan.FromSeconds(5);
-            _dispatcherTimer.Tick += (_, _) => { Update(); };
+            // Removed first, so a restart with another view model keeps one handler.
+            _dispatcherTimer.Tick -= DispatcherTimer_Tick;
+            _dispatcherTimer.Tick += DispatcherTimer_Tick;
             _dispatcherTimer.Start();
 
             // Draws at once instead of waiting five seconds for the first tick.
             Update();
         }
+
+        /// <summary>
+        /// Timer tick handler
+        /// </summary>
+        private void DispatcherTimer_Tick(object? sender, EventArgs e) => Update();
 
         /// <summary>
         /// Stops the timer
