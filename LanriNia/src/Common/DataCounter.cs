@@ -14,7 +14,7 @@ namespace LanriNia.Common
     {
         private const int POINTS_NUMBER = 30;
         private Timer _timer;
-        private DateTime _lastEraseData = DateTime.Now;
+        private DateTime _lastEraseDate = DateTime.Now;
         private ConcurrentQueue<DatePeriodInfo> _statistic = new ConcurrentQueue<DatePeriodInfo>();
         private DatePeriodInfo _currentCell = new DatePeriodInfo();
         private long _lastReceivedDate = 0;
@@ -36,7 +36,7 @@ namespace LanriNia.Common
             _statistic.Enqueue(_currentCell);
 
             _timer = new Timer(TimerTick);
-            _lastEraseData = DateTime.Now;
+            _lastEraseDate = DateTime.Now;
             _timer.Change(TickInterval, TickInterval);
 
             Interlocked.Exchange(ref _lastReceivedDate, Stopwatch.GetTimestamp());
@@ -45,9 +45,9 @@ namespace LanriNia.Common
         private void TimerTick(object? state)
         {
             // A tick that arrives early is skipped, so no cell is shorter than 10 seconds.
-            if (DateTime.Now - _lastEraseData >= TimeSpan.FromSeconds(10))
+            if (DateTime.Now - _lastEraseDate >= TimeSpan.FromSeconds(10))
             {
-                _lastEraseData = DateTime.Now;
+                _lastEraseDate = DateTime.Now;
                 _currentCell = new DatePeriodInfo();
                 _statistic.Enqueue(_currentCell);
 

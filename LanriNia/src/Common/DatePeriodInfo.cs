@@ -19,9 +19,9 @@ namespace LanriNia.Common
             Interlocked.Add(ref _totalSent, sent);
         }
 
-        public void AddTotalReceived(long sent)
+        public void AddTotalReceived(long received)
         {
-            Interlocked.Add(ref _totalReceived, sent);
+            Interlocked.Add(ref _totalReceived, received);
         }
     }
 }

@@ -10,7 +10,7 @@ namespace LanriNia.Common
         /// </summary>
         public static string GetProcessorId()
         {
-            string proccessorId = "Unknown";
+            string processorId = "Unknown";
 
             try
             {
@@ -18,7 +18,7 @@ namespace LanriNia.Common
                 {
                     foreach (var item in searcher.Get())
                     {
-                        proccessorId = ((ManagementObject)item)["ProcessorId"]?.ToString() ?? "Unknown";
+                        processorId = ((ManagementObject)item)["ProcessorId"]?.ToString() ?? "Unknown";
                         break;
                     }
                 }
@@ -28,7 +28,7 @@ namespace LanriNia.Common
 
             }
 
-            return proccessorId;
+            return processorId;
         }
 
         /// <summary>

@@ -146,7 +146,7 @@ internal static class NetworkConfigurator
     /// The ipv6 flag selects the family: 23 (AF_INET6) or 2 otherwise. The row starts from
     /// InitializeIpInterfaceEntry defaults, with only the MTU set.
     /// </summary>
-    public static void SetIpv4InterfaceMtu(uint interfaceIndex, uint mtu, bool ipv6 = false)
+    public static void SetInterfaceMtu(uint interfaceIndex, uint mtu, bool ipv6 = false)
     {
         var result = IpInterfaceApi.ConvertInterfaceIndexToLuid(interfaceIndex, out var interfaceLuid);
         if (result != 0) throw new InvalidOperationException($"Unable to get interface luid: 0x{result:X}");
@@ -299,11 +299,11 @@ internal static class NetworkConfigurator
 
     public static NetworkInterface GetDefaultInterface()
     {
-        if (NetworkInterfaceApi.GetBestInterface(BitConverter.ToUInt32(IPAddress.Parse("8.8.8.8").GetAddressBytes(), 0), out var nIdx) != 0)
+        if (NetworkInterfaceApi.GetBestInterface(BitConverter.ToUInt32(IPAddress.Parse("8.8.8.8").GetAddressBytes(), 0), out var bestIfIndex) != 0)
         {
             throw new Exception("Unable to find best interface index");
         }
 
-        return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(ni => ni.Supports(NetworkInterfaceComponent.IPv4) && ni.GetIPProperties().GetIPv4Properties().Index == nIdx)!;
+        return NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(ni => ni.Supports(NetworkInterfaceComponent.IPv4) && ni.GetIPProperties().GetIPv4Properties().Index == bestIfIndex)!;
     }
 }

@@ -156,7 +156,7 @@ internal class P2pClientService
     /// <summary>
     /// The peer's address, which must keep using the physical gateway.
     /// </summary>
-    public IPAddress[] GetExcludedIAddresses()
+    public IPAddress[] GetExcludedIpAddresses()
     {
         return _connection == null ? [] : [_connection.RemoteEndPoint.Address];
     }

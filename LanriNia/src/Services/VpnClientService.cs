@@ -229,7 +229,7 @@ namespace LanriNia.Services
         private async Task<AddressAllocatedMessage?> RequestAddressAllocation()
         {
             var timeout = TimeSpan.FromMinutes(1);
-            var tsc = new TaskCompletionSource<AddressAllocatedMessage>();
+            var tcs = new TaskCompletionSource<AddressAllocatedMessage>();
             MessageHandler? messageHandler = null;
 
             messageHandler = (ICommunicationMessage message) =>
@@ -237,7 +237,7 @@ namespace LanriNia.Services
                 if (message is AddressAllocatedMessage addressAllocated)
                 {
                     _p2pService.OnMessage -= messageHandler;
-                    tsc.SetResult(addressAllocated);
+                    tcs.SetResult(addressAllocated);
                 }
             };
 
@@ -247,9 +247,9 @@ namespace LanriNia.Services
             {
                 await SendMessage(new AddressAllocationRequest());
 
-                if (await Task.WhenAny(tsc.Task, Task.Delay(timeout)) == tsc.Task && tsc.Task.IsCompleted)
+                if (await Task.WhenAny(tcs.Task, Task.Delay(timeout)) == tcs.Task && tcs.Task.IsCompleted)
                 {
-                    return tsc.Task.Result;
+                    return tcs.Task.Result;
                 }
             }
             finally
@@ -466,18 +466,18 @@ namespace LanriNia.Services
         /// host's IPv4. Otherwise the tunnel's own traffic and API calls would be routed into the
         /// tunnel.
         /// </summary>
-        public async Task<IPAddress[]> GetExcludedIAddresses()
+        public async Task<IPAddress[]> GetExcludedIpAddresses()
         {
-            IPAddress[] p2bEndpoints = _p2pService.GetExcludedIAddresses();
-            IPAddress bastionEndpoint = await DnsHelper.ResolveIpv4(new Uri(Defaults.ApiUrl).DnsSafeHost);
+            IPAddress[] p2pEndpoints = _p2pService.GetExcludedIpAddresses();
+            IPAddress apiEndpoint = await DnsHelper.ResolveIpv4(new Uri(Defaults.ApiUrl).DnsSafeHost);
 
-            return p2bEndpoints.Concat([bastionEndpoint]).ToArray();
+            return p2pEndpoints.Concat([apiEndpoint]).ToArray();
         }
 
         async Task<IntPtr> InstallVpnClient(IPAddress clientIpAddress)
         {
-            Stopwatch topwatch = new Stopwatch();
-            topwatch.Start();
+            Stopwatch stopwatch = new Stopwatch();
+            stopwatch.Start();
 
     
             // The tunnel address gets a /24 mask.
@@ -486,7 +486,7 @@ namespace LanriNia.Services
             // 4194304 bytes = 4 MiB = 2^22; Wintun requires the ring capacity to be a power of
             // two.
             var session = await CreateAdapterSession(vpnClientAdapterName, 4194304);
-            var sessionCreateDuration = topwatch.Elapsed;
+            var sessionCreateDuration = stopwatch.Elapsed;
 
             try
             {
@@ -510,7 +510,7 @@ namespace LanriNia.Services
 
             try
             {
-                var ipsToExclude = await GetExcludedIAddresses();
+                var ipsToExclude = await GetExcludedIpAddresses();
 
                 foreach (var ip in ipsToExclude)
                 {
@@ -545,7 +545,7 @@ namespace LanriNia.Services
 
                 // 1380 bytes is below the common 1500-byte Ethernet MTU, leaving room for the outer
                 // encapsulation.
-                NetworkConfigurator.SetIpv4InterfaceMtu(vpnInterfaceIndex, 1380, false);
+                NetworkConfigurator.SetInterfaceMtu(vpnInterfaceIndex, 1380, false);
             }
             catch
             {
@@ -554,9 +554,9 @@ namespace LanriNia.Services
                 throw;
             }
 
-            topwatch.Stop();
+            stopwatch.Stop();
             
-            Log.Logger.Information($"Installing VPN Client network params finished. Session create duration {sessionCreateDuration}, Total {topwatch.Elapsed}");
+            Log.Logger.Information($"Installing VPN Client network params finished. Session create duration {sessionCreateDuration}, Total {stopwatch.Elapsed}");
 
             return session;
         }

@@ -121,10 +121,10 @@ namespace LanriNia.ViewModels
         /// Buy command
         /// </summary>
         [RelayCommand]
-        private async Task Buy((PlanPeriodViewModel, PlanViewModel, IPaymentMethod) prams)
+        private async Task Buy((PlanPeriodViewModel, PlanViewModel, IPaymentMethod) parameters)
         {
             // The command parameter must be a tuple in this order: period, plan, payment method.
-            var (periodVm, planVm, paymentVm) = prams;
+            var (periodVm, planVm, paymentVm) = parameters;
 
             // Progress is shown per plan; the finally block clears it whether or not the purchase
             // succeeds.

@@ -117,8 +117,8 @@ internal partial class EditEmailDialogViewModel : BaseDialogViewModel
         var remoteClient = Ioc.Default.GetService<RemoteClientService>();
         try
         {
-            Response5? sendEmailResult = await remoteClient.VerifyCode(Email, VerificationCode, _sendVerificationCodeHash, Name);
-            if (sendEmailResult?.Success != true)
+            Response5? verifyCodeResult = await remoteClient.VerifyCode(Email, VerificationCode, _sendVerificationCodeHash, Name);
+            if (verifyCodeResult?.Success != true)
             {
                 ErrorMessage = "Verification code is invalid or expired. Please try again.";
                 // Keeps Continue disabled for a second after a failed check.
@@ -128,11 +128,11 @@ internal partial class EditEmailDialogViewModel : BaseDialogViewModel
 
             StorageService storageService = Ioc.Default.GetService<StorageService>();
             // Cached data and the current bearer are dropped before the new token is stored.
-            if (!string.IsNullOrEmpty(sendEmailResult.Newjwt))
+            if (!string.IsNullOrEmpty(verifyCodeResult.Newjwt))
             {
                 await remoteClient.ClearCache();
                 remoteClient.ClearBearer();
-                await storageService.SaveObject(sendEmailResult.Newjwt, StorageServiceKeys.AuthToken);
+                await storageService.SaveObject(verifyCodeResult.Newjwt, StorageServiceKeys.AuthToken);
             }
 
             // Set before CloseDialog so it is already true when the dialog closes.

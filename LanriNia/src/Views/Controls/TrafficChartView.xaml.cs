@@ -118,11 +118,11 @@ namespace LanriNia.Views.Controls
             {
                 var real = _viewModel.ExtractStatistics();
 
-                var pointsMain = MainPoliline.Points;
-                var pointsSecond = SecondPoliline.Points;
+                var pointsMain = MainPolyline.Points;
+                var pointsSecond = SecondPolyline.Points;
 
-                var width = MainPoliline.ActualWidth;
-                var height = MainPoliline.ActualHeight;
+                var width = MainPolyline.ActualWidth;
+                var height = MainPolyline.ActualHeight;
 
                 // Points are width / 31 apart, so the last sits at 30/31 of the width: a width of
                 // 310 gives x from 0 to 300.
@@ -137,8 +137,8 @@ namespace LanriNia.Views.Controls
                 pointsMain.Clear();
                 pointsSecond.Clear();
 
-                // The bottom corners close SecondPoliline into an area under the curve;
-                // MainPoliline runs 1 unit above it.
+                // The bottom corners close SecondPolyline into an area under the curve;
+                // MainPolyline runs 1 unit above it.
                 pointsSecond.Add(new Point(0, height));
 
                 for (var i = 0; i < pointsCount; i++)
