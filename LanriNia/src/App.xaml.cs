@@ -38,7 +38,7 @@ public partial class App : Application
         bool isProcessOwned = ProcessHelper.IsProcessOwned();
         // Processes that open the same event name share one event, which lets a second launch
         // signal the copy already running.
-        EventWaitHandle eventWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset, "EventF5E80FD5-E30D-4D61-A02C-FF18EB761C1F");
+        EventWaitHandle eventWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset, "Event" + Defaults.ApplicationId);
         // A copy that does not own the process only asks the running copy to come forward, then
         // exits without building any UI.
         if (!isProcessOwned)

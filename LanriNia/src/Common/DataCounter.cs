@@ -45,7 +45,7 @@ namespace LanriNia.Common
         private void TimerTick(object? state)
         {
             // A tick that arrives early is skipped, so no cell is shorter than 10 seconds.
-            if (DateTime.Now - _lastEraseDate >= TimeSpan.FromSeconds(10))
+            if (DateTime.Now - _lastEraseDate >= TickInterval)
             {
                 _lastEraseDate = DateTime.Now;
                 _currentCell = new DatePeriodInfo();

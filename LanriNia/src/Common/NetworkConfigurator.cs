@@ -143,7 +143,7 @@ internal static class NetworkConfigurator
     }
 
     /// <summary>
-    /// The ipv6 flag selects the family: 23 (AF_INET6) or 2 otherwise. The row starts from
+    /// The ipv6 flag selects the family: AF_INET6, or AF_INET otherwise. The row starts from
     /// InitializeIpInterfaceEntry defaults, with only the MTU set.
     /// </summary>
     public static void SetInterfaceMtu(uint interfaceIndex, uint mtu, bool ipv6 = false)
@@ -153,7 +153,7 @@ internal static class NetworkConfigurator
 
         var row = new IpInterfaceApi.MIB_IPINTERFACE_ROW();
         IpInterfaceApi.InitializeIpInterfaceEntry(ref row);
-        row.Family = (ushort)(ipv6 ? 23 : 2);
+        row.Family = (ushort)(ipv6 ? IpInterfaceApi.ADDRESS_FAMILY.AF_INET6 : IpInterfaceApi.ADDRESS_FAMILY.AF_INET);
         row.InterfaceLuid = interfaceLuid;
         // Left at zero so the row is identified by the LUID set above.
         row.InterfaceIndex = 0;
@@ -173,7 +173,7 @@ internal static class NetworkConfigurator
 
         var row = new IpInterfaceApi.MIB_IPINTERFACE_ROW();
         IpInterfaceApi.InitializeIpInterfaceEntry(ref row);
-        row.Family = 23; //AF_INET6
+        row.Family = (ushort)IpInterfaceApi.ADDRESS_FAMILY.AF_INET6;
         row.InterfaceLuid = interfaceLuid;
         row.InterfaceIndex = 0;
 
