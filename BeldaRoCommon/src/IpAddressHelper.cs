@@ -14,8 +14,7 @@ namespace BeldaRo.Common
             // flip big-endian(network order) to little-endian
             if (BitConverter.IsLittleEndian) Array.Reverse(bytes);
 
-            uint value = BitConverter.ToUInt32(bytes, 0);
-            return value;
+            return BitConverter.ToUInt32(bytes, 0);
         }
 
         public static IPAddress ConvertFromIntegerToIpAddress(this uint ipAddress)
@@ -23,9 +22,7 @@ namespace BeldaRo.Common
             byte[] bytes = BitConverter.GetBytes(ipAddress);
             if (BitConverter.IsLittleEndian) Array.Reverse(bytes);
 
-            IPAddress ip = new IPAddress(bytes);
-
-            return ip;
+            return new IPAddress(bytes);
         }
     }
 }

@@ -37,11 +37,9 @@ namespace BeldaRo.Common
             if (await stream.ReadAtLeastAsync(buffer, buffer.Length, false, cancellationToken) < buffer.Length) return null;
             var messageString = Encoding.UTF8.GetString(buffer);
 
-            var mc = JsonConvert.DeserializeObject<MessageContainer>(messageString.ToString());
+            var mc = JsonConvert.DeserializeObject<MessageContainer>(messageString);
             if (mc == null || mc.Type == null || !typeof(ICommunicationMessage).IsAssignableFrom(mc.Type)) return null;
-            var message = JsonConvert.DeserializeObject(mc.Message, mc.Type) as ICommunicationMessage;
-
-            return message;
+            return JsonConvert.DeserializeObject(mc.Message, mc.Type) as ICommunicationMessage;
         }
 
     }

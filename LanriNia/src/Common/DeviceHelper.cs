@@ -18,7 +18,7 @@ namespace LanriNia.Common
                 {
                     foreach (var item in searcher.Get())
                     {
-                        processorId = ((ManagementObject)item)["ProcessorId"]?.ToString() ?? "Unknown";
+                        processorId = item["ProcessorId"]?.ToString() ?? "Unknown";
                         break;
                     }
                 }
@@ -44,7 +44,7 @@ namespace LanriNia.Common
                 {
                     foreach (var item in searcher.Get())
                     {
-                        deviceModel = ((ManagementObject)item)["Model"]?.ToString() ?? "Unknown";
+                        deviceModel = item["Model"]?.ToString() ?? "Unknown";
                         break;
                     }
                 }

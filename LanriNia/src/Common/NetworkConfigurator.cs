@@ -253,8 +253,8 @@ internal static class NetworkConfigurator
             dwForwardMask = BitConverter.ToUInt32(mask.GetAddressBytes(), 0),
             dwForwardNextHop = BitConverter.ToUInt32(nextHop.GetAddressBytes(), 0),
             dwForwardMetric1 = metric,
-            dwForwardType = Convert.ToUInt32(3),
-            dwForwardProto = Convert.ToUInt32(3),
+            dwForwardType = 3,
+            dwForwardProto = 3,
             dwForwardAge = 0,
             dwForwardIfIndex = interfaceIndex,
         };
@@ -281,8 +281,7 @@ internal static class NetworkConfigurator
             using var results = query.Get();
             foreach (var queryObj in results)
             {
-                var queryMObject = (ManagementObject)queryObj;
-                var addresses = (string[])queryMObject["DefaultIPGateway"];
+                var addresses = (string[])queryObj["DefaultIPGateway"];
                 if (addresses != null && addresses.Length > 0)
                 {
                     return addresses[0];

@@ -42,8 +42,7 @@ namespace LanriNia.Services
             {
                 if (storedResponse.RequestDate.Add(cacheLiveTime) > DateTime.Now)
                 {
-                    var response = Newtonsoft.Json.JsonConvert.DeserializeObject<T>(storedResponse.ResponseText);
-                    return response;
+                    return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(storedResponse.ResponseText);
                 }
             }
 
@@ -101,7 +100,6 @@ namespace LanriNia.Services
 
             var handler = new JwtSecurityTokenHandler();
             var jwt = handler.ReadJwtToken(_client.Bearer);
-            var claims = jwt.Claims;
 
             return jwt.ValidTo > DateTime.UtcNow;
         }
@@ -339,9 +337,7 @@ namespace LanriNia.Services
             {
                 var client = await GetClient();
 
-                var plansList = await client.V1PlanAsync();
-
-                return plansList;
+                return await client.V1PlanAsync();
             }, true);
         }
 
@@ -351,9 +347,7 @@ namespace LanriNia.Services
             {
                 var client = await GetClient();
 
-                var plansList = await client.V1PlanPeriodsAsync();
-
-                return plansList;
+                return await client.V1PlanPeriodsAsync();
             }, true);
         }
 
@@ -363,9 +357,7 @@ namespace LanriNia.Services
             {
                 var client = await GetClient();
 
-                var countriesList = await client.V1ServerCountriesAsync();
-
-                return countriesList;
+                return await client.V1ServerCountriesAsync();
             }, true);
         }
 

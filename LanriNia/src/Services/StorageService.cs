@@ -28,8 +28,7 @@ namespace LanriNia.Services
 
         string GetStoragePath()
         {
-            string storagePath = Windows.Storage.ApplicationData.Current?.LocalFolder?.Path;
-            return storagePath;
+            return Windows.Storage.ApplicationData.Current?.LocalFolder?.Path;
         }
 
         void CreateLazyDbObject()
@@ -62,8 +61,7 @@ namespace LanriNia.Services
                 lock (_locker)
                 {
                     var cachedRequestsCollectionRef = _db.Value.GetCollection<CachedResponse>();
-                    var cachedRequest = cachedRequestsCollectionRef.FindOne(x => x.Name == requestName);
-                    return cachedRequest;
+                    return cachedRequestsCollectionRef.FindOne(x => x.Name == requestName);
                 }
             });
         }

@@ -91,7 +91,7 @@ namespace LanriNia.Services
 
                 return new ServerInfo()
                 {
-                    EndPoint = new IPEndPoint(IPAddress.Parse(r.Result.Ip), Convert.ToInt32(r.Result.Port)),
+                    EndPoint = new IPEndPoint(IPAddress.Parse(r.Result.Ip), r.Result.Port),
                     Token = r.Result.ServerToken,
                     CountryName = r.Result.CountryName,
                     Longitude = r.Result.Location.Longitude,
@@ -114,7 +114,7 @@ namespace LanriNia.Services
                 
                 return new ServerInfo()
                 {
-                    EndPoint = new IPEndPoint(IPAddress.Parse(r.Result.Ip), Convert.ToInt32(r.Result.Port)),
+                    EndPoint = new IPEndPoint(IPAddress.Parse(r.Result.Ip), r.Result.Port),
                     Token = r.Result.ServerToken,
                     CountryName = r.Result.CountryName,
                     Longitude = r.Result.Location.Longitude,

@@ -222,7 +222,7 @@ namespace LanriNia.ViewModels
                         .Where(x => x.PlanId == p.Id)
                         .Select(planPeriod => new PlanPeriodViewModel()
                         {
-                            PeriodDays = Convert.ToInt32(planPeriod.BillingCycleDays),
+                            PeriodDays = planPeriod.BillingCycleDays,
                             PeriodName = planPeriod.Name,
                             Price = Convert.ToDecimal(planPeriod.Price),
                             PlanPeriodId = planPeriod.Id

@@ -100,9 +100,7 @@ namespace LanriNia.Views.Controls
             if (d is not BackgroundMapControl control)
                 return;
 
-            var longitude = (double)e.NewValue;
-
-            control.UpdateLongitude(longitude);
+            control.UpdateLongitude((double)e.NewValue);
         }
 
         public double Latitude
@@ -116,9 +114,7 @@ namespace LanriNia.Views.Controls
             if (d is not BackgroundMapControl control)
                 return;
 
-            var latitude = (double)e.NewValue;
-
-            control.UpdateLatitude(latitude);
+            control.UpdateLatitude((double)e.NewValue);
         }
     }
 }
