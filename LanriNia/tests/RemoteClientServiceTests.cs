@@ -66,7 +66,7 @@ public class RemoteClientServiceTests
         var remote = app.GetRequiredService<RemoteClientService>();
         // The cache key is the name of GetCountries' request delegate.
         var name = typeof(RemoteClientService).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance).Single(m => m.Name.StartsWith("<GetCountries>")).Name;
-        var cached = JsonConvert.SerializeObject(new Response13 { Success = true, Result = [new Country { Name = "Japan", IsoCode = "JPN" }] });
+        var cached = JsonConvert.SerializeObject(new CountriesResponse { Success = true, Result = [new Country { Name = "Japan", IsoCode = "JPN" }] });
 
         await storage.CacheResponse(new CachedResponse { Name = name, RequestDate = DateTime.Now.AddSeconds(-45), ResponseText = cached });
         Assert.Equal("JPN", (await remote.GetCountries()).Result.Single().IsoCode);

@@ -18,8 +18,8 @@ public static class Program
         var store = app.Services.GetRequiredService<Store>();
 
         app.MapGet("generate_204", () => Results.NoContent());
-        app.MapGet("minversion", () => new Response { Success = true, Result = store.MinApiVersion });
-        app.MapPost("v1/user", (Body b) => store.SignIn(b.DeviceId));
+        app.MapGet("minversion", () => new MinVersionResponse { Success = true, Result = store.MinApiVersion });
+        app.MapPost("v1/user", (CreateUserBody b) => store.SignIn(b.DeviceId));
         app.MapGet("billing/{provider}/{planId:int}/{periodId:int}", (string provider, int planId, int periodId) =>
             Results.Text($"Billing stand-in ({provider}) for plan {planId}, period {periodId}: nothing is charged and nothing is marked paid.", "text/plain"));
 
@@ -35,32 +35,32 @@ public static class Program
             store.IsPeriodOf(planId, periodId) ? $"{r.Scheme}://{r.Host}{r.PathBase}/billing/{provider}/{planId}/{periodId}" : null;
         const string UnknownPlan = "Unknown plan or period";
 
-        api.MapGet("user", (HttpContext c) => new Response3 { Success = true, Result = store.Info(Caller(c).User) });
-        api.MapGet("user/subscription", (HttpContext c) => new Response6 { Success = true, Result = store.Info(Caller(c).User) });
-        api.MapPost("user/send-verification-code", (Body2 b) => store.SendCode(b.Email));
-        api.MapPost("user/verify-email-code", (HttpContext c, Body3 b) => store.VerifyCode(Caller(c), b));
-        api.MapGet("plan", () => new Response9 { Success = true, Result = store.Plans });
-        api.MapGet("plan/periods", () => new Response10 { Success = true, Result = store.Periods });
-        api.MapGet("server/countries", () => new Response13 { Success = true, Result = store.Countries.Select(c => new Country { Name = c.Name, IsoCode = c.IsoCode }).ToList() });
+        api.MapGet("user", (HttpContext c) => new UserInfoResponse { Success = true, Result = store.Info(Caller(c).User) });
+        api.MapGet("user/subscription", (HttpContext c) => new UserSubscriptionResponse { Success = true, Result = store.Info(Caller(c).User) });
+        api.MapPost("user/send-verification-code", (SendVerificationCodeBody b) => store.SendCode(b.Email));
+        api.MapPost("user/verify-email-code", (HttpContext c, VerifyEmailCodeBody b) => store.VerifyCode(Caller(c), b));
+        api.MapGet("plan", () => new PlansResponse { Success = true, Result = store.Plans });
+        api.MapGet("plan/periods", () => new PlanPeriodsResponse { Success = true, Result = store.Periods });
+        api.MapGet("server/countries", () => new CountriesResponse { Success = true, Result = store.Countries.Select(c => new Country { Name = c.Name, IsoCode = c.IsoCode }).ToList() });
         api.MapGet("server/closest", (HttpContext c) =>
         {
             var (server, error, code) = store.Connect(Caller(c).User, null);
-            return new Response11 { Success = server != null, Result = server, Error = error, ErrorCode = code };
+            return new ClosestServerResponse { Success = server != null, Result = server, Error = error, ErrorCode = code };
         });
-        api.MapPost("server/country", (HttpContext c, Body6 b) =>
+        api.MapPost("server/country", (HttpContext c, CountryServerBody b) =>
         {
             var (server, error, code) = store.Connect(Caller(c).User, b.CountryIsoCode ?? "");
-            return new Response12 { Success = server != null, Result = server, Error = error, ErrorCode = code };
+            return new CountryServerResponse { Success = server != null, Result = server, Error = error, ErrorCode = code };
         });
-        api.MapPost("plan/paypal-subscription", (HttpRequest r, Body4 b) =>
+        api.MapPost("plan/paypal-subscription", (HttpRequest r, PayPalSubscriptionBody b) =>
         {
             var link = Link(r, "paypal", b.PlanId, b.PlanPeriodId);
-            return new Response7 { Success = link != null, Link = link, Error = link == null ? UnknownPlan : null };
+            return new PayPalSubscriptionResponse { Success = link != null, Link = link, Error = link == null ? UnknownPlan : null };
         });
-        api.MapPost("plan/nowpayments-invoice", (HttpRequest r, Body5 b) =>
+        api.MapPost("plan/nowpayments-invoice", (HttpRequest r, NowPaymentsInvoiceBody b) =>
         {
             var link = Link(r, "nowpayments", b.PlanId, b.PlanPeriodId);
-            return new Response8 { Success = link != null, Link = link, Error = link == null ? UnknownPlan : null };
+            return new NowPaymentsInvoiceResponse { Success = link != null, Link = link, Error = link == null ? UnknownPlan : null };
         });
         return app;
     }

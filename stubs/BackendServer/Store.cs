@@ -77,9 +77,9 @@ public class Store
     public string[] DnsServers { get; }
 
     /// <summary>Finds or creates the user of a device; a new user starts a trial now.</summary>
-    public Response2 SignIn(string deviceId)
+    public CreateUserResponse SignIn(string deviceId)
     {
-        if (string.IsNullOrWhiteSpace(deviceId)) return new Response2 { Error = "DeviceId is required" };
+        if (string.IsNullOrWhiteSpace(deviceId)) return new CreateUserResponse { Error = "DeviceId is required" };
         Account a;
         lock (_lock)
         {
@@ -90,7 +90,7 @@ public class Store
                 _accounts[a.Id] = _devices[deviceId] = a;
             }
         }
-        return new Response2 { Success = true, User = new User { Jwt = Jwt(a.Id, deviceId) } };
+        return new CreateUserResponse { Success = true, User = new User { Jwt = Jwt(a.Id, deviceId) } };
     }
 
     /// <summary>The session of a "Bearer" header, or null when the token is missing, malformed, badly signed or expired.</summary>
@@ -112,26 +112,26 @@ public class Store
     }
 
     /// <summary>Writes a new code to the console in place of mail; the hash carries its expiry.</summary>
-    public Response4 SendCode(string email)
+    public SendVerificationCodeResponse SendCode(string email)
     {
-        if (!ValidEmail(email)) return new Response4 { Error = "A valid email is required" };
+        if (!ValidEmail(email)) return new SendVerificationCodeResponse { Error = "A valid email is required" };
         var code = RandomNumberGenerator.GetInt32(1_000_000).ToString("D6");
         var expiry = DateTimeOffset.UtcNow.Add(CodeLifetime).ToUnixTimeSeconds();
         Console.WriteLine($"Verification code for {email}: {code}");
-        return new Response4 { Success = true, Result = $"{expiry}.{Mac(email, code, expiry)}" };
+        return new SendVerificationCodeResponse { Success = true, Result = $"{expiry}.{Mac(email, code, expiry)}" };
     }
 
     /// <summary>
     /// Checks code and hash. The device joins the user that already owns the email; otherwise the
     /// caller's user takes the email and name.
     /// </summary>
-    public Response5 VerifyCode(Session s, Body3 b)
+    public VerifyEmailCodeResponse VerifyCode(Session s, VerifyEmailCodeBody b)
     {
         var parts = (b.Hash ?? "").Split('.');
         if (!ValidEmail(b.Email) || string.IsNullOrWhiteSpace(b.Code) || parts.Length != 2 || !long.TryParse(parts[0], out var expiry)
             || !CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(parts[1]), Encoding.ASCII.GetBytes(Mac(b.Email, b.Code.Trim(), expiry))))
-            return new Response5 { Error = "Wrong verification code" };
-        if (expiry <= DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return new Response5 { Error = "The verification code has expired" };
+            return new VerifyEmailCodeResponse { Error = "Wrong verification code" };
+        if (expiry <= DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return new VerifyEmailCodeResponse { Error = "The verification code has expired" };
         var email = b.Email.ToLowerInvariant();
         Account a;
         lock (_lock)
@@ -145,7 +145,7 @@ public class Store
             }
             else if (s.DeviceId != null) _devices[s.DeviceId] = a;
         }
-        return new Response5 { Success = true, Newjwt = Jwt(a.Id, s.DeviceId) };
+        return new VerifyEmailCodeResponse { Success = true, Newjwt = Jwt(a.Id, s.DeviceId) };
     }
 
     /// <summary>A server in the country (the first one when isoCode is null) with a new token for the VPN peer.</summary>

@@ -26,31 +26,31 @@ namespace BeldaRo.Common.Client
         /// </summary>
         public string Bearer { get; set; }
 
-        public Task<Response> MinversionAsync() => SendAsync<Response>(HttpMethod.Get, "minversion");
+        public Task<MinVersionResponse> MinversionAsync() => SendAsync<MinVersionResponse>(HttpMethod.Get, "minversion");
 
-        public Task<Response2> V1UserPostAsync(Body body) => SendAsync<Response2>(HttpMethod.Post, "v1/user", body);
+        public Task<CreateUserResponse> V1UserPostAsync(CreateUserBody body) => SendAsync<CreateUserResponse>(HttpMethod.Post, "v1/user", body);
 
-        public Task<Response3> V1UserGetAsync() => SendAsync<Response3>(HttpMethod.Get, "v1/user");
+        public Task<UserInfoResponse> V1UserGetAsync() => SendAsync<UserInfoResponse>(HttpMethod.Get, "v1/user");
 
-        public Task<Response6> V1UserSubscriptionAsync() => SendAsync<Response6>(HttpMethod.Get, "v1/user/subscription");
+        public Task<UserSubscriptionResponse> V1UserSubscriptionAsync() => SendAsync<UserSubscriptionResponse>(HttpMethod.Get, "v1/user/subscription");
 
-        public Task<Response4> V1UserSendVerificationCodeAsync(Body2 body) => SendAsync<Response4>(HttpMethod.Post, "v1/user/send-verification-code", body);
+        public Task<SendVerificationCodeResponse> V1UserSendVerificationCodeAsync(SendVerificationCodeBody body) => SendAsync<SendVerificationCodeResponse>(HttpMethod.Post, "v1/user/send-verification-code", body);
 
-        public Task<Response5> V1UserVerifyEmailCodeAsync(Body3 body) => SendAsync<Response5>(HttpMethod.Post, "v1/user/verify-email-code", body);
+        public Task<VerifyEmailCodeResponse> V1UserVerifyEmailCodeAsync(VerifyEmailCodeBody body) => SendAsync<VerifyEmailCodeResponse>(HttpMethod.Post, "v1/user/verify-email-code", body);
 
-        public Task<Response9> V1PlanAsync() => SendAsync<Response9>(HttpMethod.Get, "v1/plan");
+        public Task<PlansResponse> V1PlanAsync() => SendAsync<PlansResponse>(HttpMethod.Get, "v1/plan");
 
-        public Task<Response10> V1PlanPeriodsAsync() => SendAsync<Response10>(HttpMethod.Get, "v1/plan/periods");
+        public Task<PlanPeriodsResponse> V1PlanPeriodsAsync() => SendAsync<PlanPeriodsResponse>(HttpMethod.Get, "v1/plan/periods");
 
-        public Task<Response13> V1ServerCountriesAsync() => SendAsync<Response13>(HttpMethod.Get, "v1/server/countries");
+        public Task<CountriesResponse> V1ServerCountriesAsync() => SendAsync<CountriesResponse>(HttpMethod.Get, "v1/server/countries");
 
-        public Task<Response11> V1ServerClosestAsync() => SendAsync<Response11>(HttpMethod.Get, "v1/server/closest");
+        public Task<ClosestServerResponse> V1ServerClosestAsync() => SendAsync<ClosestServerResponse>(HttpMethod.Get, "v1/server/closest");
 
-        public Task<Response12> V1ServerCountryAsync(Body6 body) => SendAsync<Response12>(HttpMethod.Post, "v1/server/country", body);
+        public Task<CountryServerResponse> V1ServerCountryAsync(CountryServerBody body) => SendAsync<CountryServerResponse>(HttpMethod.Post, "v1/server/country", body);
 
-        public Task<Response7> V1PlanPaypalSubscriptionAsync(Body4 body) => SendAsync<Response7>(HttpMethod.Post, "v1/plan/paypal-subscription", body);
+        public Task<PayPalSubscriptionResponse> V1PlanPaypalSubscriptionAsync(PayPalSubscriptionBody body) => SendAsync<PayPalSubscriptionResponse>(HttpMethod.Post, "v1/plan/paypal-subscription", body);
 
-        public Task<Response8> V1PlanNowpaymentsInvoiceAsync(Body5 body) => SendAsync<Response8>(HttpMethod.Post, "v1/plan/nowpayments-invoice", body);
+        public Task<NowPaymentsInvoiceResponse> V1PlanNowpaymentsInvoiceAsync(NowPaymentsInvoiceBody body) => SendAsync<NowPaymentsInvoiceResponse>(HttpMethod.Post, "v1/plan/nowpayments-invoice", body);
 
         private async Task<T> SendAsync<T>(HttpMethod method, string route, object body = null)
         {

@@ -16,53 +16,53 @@ namespace BeldaRo.Common.Client
     }
 
     /// <summary>GET minversion: the lowest API version the server still serves.</summary>
-    public class Response : ApiResponse { public int Result { get; set; } }
+    public class MinVersionResponse : ApiResponse { public int Result { get; set; } }
 
     /// <summary>POST v1/user: the device's user and its token.</summary>
-    public class Response2 : ApiResponse { public User User { get; set; } }
+    public class CreateUserResponse : ApiResponse { public User User { get; set; } }
 
     /// <summary>GET v1/user.</summary>
-    public class Response3 : ApiResponse { public UserInfo Result { get; set; } }
+    public class UserInfoResponse : ApiResponse { public UserInfo Result { get; set; } }
 
     /// <summary>POST v1/user/send-verification-code: the hash to send back with the code.</summary>
-    public class Response4 : ApiResponse { public string Result { get; set; } }
+    public class SendVerificationCodeResponse : ApiResponse { public string Result { get; set; } }
 
     /// <summary>POST v1/user/verify-email-code: a token for the user the email belongs to.</summary>
-    public class Response5 : ApiResponse { public string Newjwt { get; set; } }
+    public class VerifyEmailCodeResponse : ApiResponse { public string Newjwt { get; set; } }
 
     /// <summary>GET v1/user/subscription.</summary>
-    public class Response6 : ApiResponse { public UserInfo Result { get; set; } }
+    public class UserSubscriptionResponse : ApiResponse { public UserInfo Result { get; set; } }
 
     /// <summary>POST v1/plan/paypal-subscription.</summary>
-    public class Response7 : ApiResponse { public string Link { get; set; } }
+    public class PayPalSubscriptionResponse : ApiResponse { public string Link { get; set; } }
 
     /// <summary>POST v1/plan/nowpayments-invoice.</summary>
-    public class Response8 : ApiResponse { public string Link { get; set; } }
+    public class NowPaymentsInvoiceResponse : ApiResponse { public string Link { get; set; } }
 
     /// <summary>GET v1/plan.</summary>
-    public class Response9 : ApiResponse { public ICollection<Plan> Result { get; set; } }
+    public class PlansResponse : ApiResponse { public ICollection<Plan> Result { get; set; } }
 
     /// <summary>GET v1/plan/periods.</summary>
-    public class Response10 : ApiResponse { public ICollection<PlanPeriod> Result { get; set; } }
+    public class PlanPeriodsResponse : ApiResponse { public ICollection<PlanPeriod> Result { get; set; } }
 
     /// <summary>GET v1/server/closest.</summary>
-    public class Response11 : ApiResponse { public Server Result { get; set; } }
+    public class ClosestServerResponse : ApiResponse { public Server Result { get; set; } }
 
     /// <summary>POST v1/server/country.</summary>
-    public class Response12 : ApiResponse { public Server Result { get; set; } }
+    public class CountryServerResponse : ApiResponse { public Server Result { get; set; } }
 
     /// <summary>GET v1/server/countries.</summary>
-    public class Response13 : ApiResponse { public ICollection<Country> Result { get; set; } }
+    public class CountriesResponse : ApiResponse { public ICollection<Country> Result { get; set; } }
 
-    public class Body { public string DeviceId { get; set; } }
+    public class CreateUserBody { public string DeviceId { get; set; } }
 
-    public class Body2
+    public class SendVerificationCodeBody
     {
         public string Email { get; set; }
         public string Name { get; set; }
     }
 
-    public class Body3
+    public class VerifyEmailCodeBody
     {
         public string Email { get; set; }
         public string Code { get; set; }
@@ -70,19 +70,19 @@ namespace BeldaRo.Common.Client
         public string Name { get; set; }
     }
 
-    public class Body4
+    public class PayPalSubscriptionBody
     {
         public int PlanId { get; set; }
         public int PlanPeriodId { get; set; }
     }
 
-    public class Body5
+    public class NowPaymentsInvoiceBody
     {
         public int PlanId { get; set; }
         public int PlanPeriodId { get; set; }
     }
 
-    public class Body6 { public string CountryIsoCode { get; set; } }
+    public class CountryServerBody { public string CountryIsoCode { get; set; } }
 
     public class User { public string Jwt { get; set; } }
 

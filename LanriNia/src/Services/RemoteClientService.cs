@@ -250,14 +250,14 @@ namespace LanriNia.Services
             }
         }
 
-        public async Task<Response2> CreateUser()
+        public async Task<CreateUserResponse> CreateUser()
         {
             var deviceId = GetDeviceId();
 
             // When the client already exists, the login check is skipped, so GetClient and
             // CreateUser do not call each other again.
             var client = _client ?? await GetClient();
-            var user = await client.V1UserPostAsync(new Body() { DeviceId = deviceId });
+            var user = await client.V1UserPostAsync(new CreateUserBody() { DeviceId = deviceId });
             // The token and sign-in date are stored only for a successful answer with a non-empty
             // JWT; the response is returned either way.
             if (user?.Success == true)
@@ -276,7 +276,7 @@ namespace LanriNia.Services
             return user;
         }
 
-        public async Task<Response> GetApiMinVersion()
+        public async Task<MinVersionResponse> GetApiMinVersion()
         {
             // No login check, so this works before sign-in and never registers a user.
             var client = await GetClient(false);
@@ -284,9 +284,9 @@ namespace LanriNia.Services
             return await client.MinversionAsync();
         }
 
-        public async Task<Response3> GetUserInfo()
+        public async Task<UserInfoResponse> GetUserInfo()
         {
-            return await CheckAuthenticationAndCache<Response3>(async () =>
+            return await CheckAuthenticationAndCache<UserInfoResponse>(async () =>
             {
                 var client = await GetClient();
 
@@ -294,9 +294,9 @@ namespace LanriNia.Services
             }, true);
         }
 
-        public async Task<Response6> GetUserSubscription()
+        public async Task<UserSubscriptionResponse> GetUserSubscription()
         {
-            return await CheckAuthenticationAndCache<Response6>(async () =>
+            return await CheckAuthenticationAndCache<UserSubscriptionResponse>(async () =>
             {
                 var client = await GetClient();
 
@@ -304,24 +304,24 @@ namespace LanriNia.Services
             }, true);
         }
 
-        public async Task<Response4> SendVerificationCode(string email, string name)
+        public async Task<SendVerificationCodeResponse> SendVerificationCode(string email, string name)
         {
-            return await CheckAuthenticationAndCache<Response4>(async () =>
+            return await CheckAuthenticationAndCache<SendVerificationCodeResponse>(async () =>
             {
                 var client = await GetClient();
 
-                return await client.V1UserSendVerificationCodeAsync(new Body2()
+                return await client.V1UserSendVerificationCodeAsync(new SendVerificationCodeBody()
                 { Email = email, Name = name });
             }, false);
         }
 
-        public async Task<Response5> VerifyCode(string email, string verificationCode, string hash, string name)
+        public async Task<VerifyEmailCodeResponse> VerifyCode(string email, string verificationCode, string hash, string name)
         {
-            return await CheckAuthenticationAndCache<Response5>(async () =>
+            return await CheckAuthenticationAndCache<VerifyEmailCodeResponse>(async () =>
             {
                 var client = await GetClient();
 
-                return await client.V1UserVerifyEmailCodeAsync(new Body3()
+                return await client.V1UserVerifyEmailCodeAsync(new VerifyEmailCodeBody()
                 {
                     Email = email,
                     Code = verificationCode,
@@ -331,9 +331,9 @@ namespace LanriNia.Services
             }, false);
         }
 
-        public async Task<Response9> GetPlans()
+        public async Task<PlansResponse> GetPlans()
         {
-            return await CheckAuthenticationAndCache<Response9>(async () =>
+            return await CheckAuthenticationAndCache<PlansResponse>(async () =>
             {
                 var client = await GetClient();
 
@@ -341,9 +341,9 @@ namespace LanriNia.Services
             }, true);
         }
 
-        public async Task<Response10> GetPlanPeriods()
+        public async Task<PlanPeriodsResponse> GetPlanPeriods()
         {
-            return await CheckAuthenticationAndCache<Response10>(async () =>
+            return await CheckAuthenticationAndCache<PlanPeriodsResponse>(async () =>
             {
                 var client = await GetClient();
 
@@ -351,9 +351,9 @@ namespace LanriNia.Services
             }, true);
         }
 
-        public async Task<Response13> GetCountries()
+        public async Task<CountriesResponse> GetCountries()
         {
-            return await CheckAuthenticationAndCache<Response13>(async () =>
+            return await CheckAuthenticationAndCache<CountriesResponse>(async () =>
             {
                 var client = await GetClient();
 
@@ -361,9 +361,9 @@ namespace LanriNia.Services
             }, true);
         }
 
-        public async Task<Response11> GetClosestServer()
+        public async Task<ClosestServerResponse> GetClosestServer()
         {
-            return await CheckAuthenticationAndCache<Response11>(async () =>
+            return await CheckAuthenticationAndCache<ClosestServerResponse>(async () =>
             {
                 var client = await GetClient();
 
@@ -373,13 +373,13 @@ namespace LanriNia.Services
             }, false);
         }
 
-        public async Task<Response12> GetCountryServer(string countryIso3Code)
+        public async Task<CountryServerResponse> GetCountryServer(string countryIso3Code)
         {
-            return await CheckAuthenticationAndCache<Response12>(async () =>
+            return await CheckAuthenticationAndCache<CountryServerResponse>(async () =>
             {
                 var client = await GetClient();
 
-                return await client.V1ServerCountryAsync(new Body6()
+                return await client.V1ServerCountryAsync(new CountryServerBody()
                 {
                     CountryIsoCode = countryIso3Code
                 });
@@ -387,13 +387,13 @@ namespace LanriNia.Services
             }, false);
         }
 
-        public async Task<Response7> GeneratePayPalSubscriptionLink(int planId, int planPeriodId)
+        public async Task<PayPalSubscriptionResponse> GeneratePayPalSubscriptionLink(int planId, int planPeriodId)
         {
-            return await CheckAuthenticationAndCache<Response7>(async () =>
+            return await CheckAuthenticationAndCache<PayPalSubscriptionResponse>(async () =>
             {
                 var client = await GetClient();
 
-                return await client.V1PlanPaypalSubscriptionAsync(new Body4()
+                return await client.V1PlanPaypalSubscriptionAsync(new PayPalSubscriptionBody()
                 {
                     PlanId = planId,
                     PlanPeriodId = planPeriodId
@@ -401,13 +401,13 @@ namespace LanriNia.Services
             }, false);
         }
 
-        public async Task<Response8> GenerateNowPaymentsInvoiceLink(int planId, int planPeriodId)
+        public async Task<NowPaymentsInvoiceResponse> GenerateNowPaymentsInvoiceLink(int planId, int planPeriodId)
         {
-            return await CheckAuthenticationAndCache<Response8>(async () =>
+            return await CheckAuthenticationAndCache<NowPaymentsInvoiceResponse>(async () =>
             {
                 var client = await GetClient();
 
-                return await client.V1PlanNowpaymentsInvoiceAsync(new Body5()
+                return await client.V1PlanNowpaymentsInvoiceAsync(new NowPaymentsInvoiceBody()
                 {
                     PlanId = planId,
                     PlanPeriodId = planPeriodId

@@ -75,7 +75,7 @@ internal partial class EditEmailDialogViewModel : BaseDialogViewModel
         var remoteClient = Ioc.Default.GetService<RemoteClientService>();
         try
         {
-            Response4? result = await remoteClient.SendVerificationCode(Email, Name);
+            SendVerificationCodeResponse? result = await remoteClient.SendVerificationCode(Email, Name);
             // A null result also counts as failure. The message then ends after "Error: ".
             if (result?.Success != true)
             {
@@ -117,7 +117,7 @@ internal partial class EditEmailDialogViewModel : BaseDialogViewModel
         var remoteClient = Ioc.Default.GetService<RemoteClientService>();
         try
         {
-            Response5? verifyCodeResult = await remoteClient.VerifyCode(Email, VerificationCode, _sendVerificationCodeHash, Name);
+            VerifyEmailCodeResponse? verifyCodeResult = await remoteClient.VerifyCode(Email, VerificationCode, _sendVerificationCodeHash, Name);
             if (verifyCodeResult?.Success != true)
             {
                 ErrorMessage = "Verification code is invalid or expired. Please try again.";
